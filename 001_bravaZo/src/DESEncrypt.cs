@@ -16,7 +16,7 @@ namespace bravaZo
         /// <summary>
         /// 设置密钥
         /// </summary>
-        public static byte[] KEY = Util.hexStringToByteArray("30303030303030303030303030303030");
+        public static byte[] KEY = Util.hexStringToByteArray("3030303030303030");
 
         public static string DesEncrypt(String encryptString)
         {
@@ -168,9 +168,9 @@ namespace bravaZo
             Array.Copy(keyBytes, 0, key1, 0, 8);
             Array.Copy(keyBytes, 8, key2, 0, 8);
             Array.Copy(keyBytes, 16, key3, 0, 8);
-            byte[] decBytes = DesDecrypt(inputByteArray, key1);
+            byte[] decBytes = DesDecrypt(inputByteArray, key3);
             decBytes = DesEncrypt(decBytes, key2);
-            decBytes = DesDecrypt(decBytes, key3);
+            decBytes = DesDecrypt(decBytes, key1);
             return decBytes;
         }
     }

@@ -74,11 +74,176 @@ namespace bravaZo
         /// count so that offset + count cannot overflow. A negative count, such as the -1 used for
         /// an unreadable length, always fails.
         /// </summary>
-        private static bool HasBytes(byte[] buffer, int offset, int count)
+        internal static bool HasBytes(byte[] buffer, int offset, int count)
         {
             // Example: a 10-byte buffer with offset 4 and count 6 passes, because 4 <= 10 - 6.
             // With count 7 it fails.
             return buffer != null && offset >= 0 && count >= 0 && offset <= buffer.Length - count;
+        }
+
+        /// <summary>
+        /// Fills terminalInfo from the TLV text of a terminal information reply. The M6 Plus
+        /// controller decodes its reply with it too.
+        /// </summary>
+        internal static void setTerminalInfo(TerminalInfo terminalInfo, string dataStr)
+        {
+            List<TlvData> dataList = Field55Test.parseFiled55Data(dataStr);
+            foreach (TlvData tlvData in dataList)
+            {
+
+                // Tags are compared in upper case, so the parser's hex case does not
+                // matter. Unlisted tags are skipped.
+                if ("1F80".Equals(tlvData.getTag().ToUpper()))
+                {
+                    // Some tags are stored as raw hex and others are decoded from hex
+                    // to ASCII. Each tag has its own form, and the listener sees it as
+                    // stored.
+                    terminalInfo.setTsn(tlvData.getValue());
+                }
+                else if ("1F81".Equals(tlvData.getTag().ToUpper()))
+                {
+                    terminalInfo.setBluetoothMAC(Encoding.ASCII.GetString(Util.HexToBin(tlvData.getValue())));
+                }
+                else if ("1F82".Equals(tlvData.getTag().ToUpper()))
+                {
+                    terminalInfo.setBluetoothVersion(tlvData.getValue());
+                }
+                else if ("1F83".Equals(tlvData.getTag().ToUpper()))
+                {
+                    terminalInfo.setBluetoothName(Encoding.ASCII.GetString(Util.HexToBin(tlvData.getValue())));
+                }
+                else if ("1F84".Equals(tlvData.getTag().ToUpper()))
+                {
+                    terminalInfo.setSoftVersion(Encoding.ASCII.GetString(Util.HexToBin(tlvData.getValue())));
+                }
+                else if ("1F85".Equals(tlvData.getTag().ToUpper()))
+                {
+                    terminalInfo.setSoftVersionDate(Encoding.ASCII.GetString(Util.HexToBin(tlvData.getValue())));
+                }
+                else if ("1F86".Equals(tlvData.getTag().ToUpper()))
+                {
+                    terminalInfo.setKernelVersion(Encoding.ASCII.GetString(Util.HexToBin(tlvData.getValue())));
+                }
+                else if ("1F87".Equals(tlvData.getTag().ToUpper()))
+                {
+                    terminalInfo.setKernelDate(tlvData.getValue());
+                }
+                else if ("1F88".Equals(tlvData.getTag().ToUpper()))
+                {
+                    terminalInfo.setHardwareVer(Encoding.ASCII.GetString(Util.HexToBin(tlvData.getValue())));
+                }
+                else if ("1F89".Equals(tlvData.getTag().ToUpper()))
+                {
+                    terminalInfo.setFirmwareVer(tlvData.getValue());
+                }
+                else if ("1F44".Equals(tlvData.getTag().ToUpper()))
+                {
+                    terminalInfo.setTerminalNo(tlvData.getValue());
+                }
+                else
+                {
+                }
+            }
+        }
+
+        /// <summary>
+        /// Fills cardInfo from the TLV block of a card read reply. The M6 Plus controller decodes
+        /// its card data with it too.
+        /// </summary>
+        internal static void setCardInfo(CardInfo cardInfo, string tmpdataStr)
+        {
+            // The whole TLV block is kept as hex, in addition to the fields
+            // picked out of it below.
+            cardInfo.EMVData1 = tmpdataStr;
+            List<TlvData> tlvDataList = Field55Test.parseFiled55Data(tmpdataStr);
+            foreach (TlvData tlvData in tlvDataList)
+            {
+                if ("1F40".Equals(tlvData.Tag.ToUpper()))
+                {
+                    cardInfo.OriginalTrack = (Util.hexStringToByteArray(tlvData.Value));
+                }
+                else if ("1F41".Equals(tlvData.Tag.ToUpper()))
+                {
+                    // The first two hex digits are parsed as a decimal number,
+                    // not as hex. Bits 0x07 give the card type and bit 0x08
+                    // gives the online/offline flag. Example: "09" gives type
+                    // 1 and flag 8. Non-decimal digits throw.
+                    int cardType = int.Parse(tlvData.Value.Substring(0, 2));
+                    cardInfo.CardType = (cardType & 0x07);
+                    cardInfo.OnOrOff = (byte)(cardType & 0x08);
+                    // The two later bytes exist only when the value has at
+                    // least 6 hex characters. Each is built from two single
+                    // decimal digits. For a digit d from 0 to 9, d & 0x10 is
+                    // 0, so only the second digit remains.
+                    if (tlvData.Value.Length >= 6)
+                    {
+                        cardInfo.NfcCompany = ((byte)((int.Parse(tlvData.Value.Substring(2, 1)) & 0x10)
+                                + int.Parse(tlvData.Value.Substring(3, 1))));
+                        cardInfo.TradeChannel = ((byte)((int.Parse(tlvData.Value.Substring(4, 1)) & 0x10)
+                                + int.Parse(tlvData.Value.Substring(5, 1))));
+                    }
+                }
+                else if ("1F42".Equals(tlvData.Tag.ToUpper()))
+                {
+                    cardInfo.ControlModel = (tlvData.Value);
+                }
+                else if ("1F44".Equals(tlvData.Tag.ToUpper()))
+                {
+                    cardInfo.TerimalNo = (tlvData.Value);
+                }
+                else if ("1F46".Equals(tlvData.Tag.ToUpper()))
+                {
+                    // The value is parsed as a decimal integer and throws if
+                    // it contains hex letters.
+                    cardInfo.NfcTradeRespose = (int.Parse(tlvData.Value));
+                }
+                else if ("1F47".Equals(tlvData.Tag.ToUpper()))
+                {
+                    cardInfo.Tracks = (Util.hexStringToByteArray(tlvData.Value));
+                }
+                else if ("1F48".Equals(tlvData.Tag.ToUpper()))
+                {
+                    cardInfo.IcTracks = (Util.hexStringToByteArray(tlvData.Value));
+                }
+                else if ("1F4D".Equals(tlvData.Tag.ToUpper()))
+                {
+                    cardInfo.PAN1 = (tlvData.Value);
+                }
+                else if ("1F4E".Equals(tlvData.Tag.ToUpper()))
+                {
+                    // Expiry and card number arrive as ASCII carried in hex
+                    // and are decoded to text.
+                    cardInfo.CardexpiryDate = (Encoding.ASCII.GetString(Util.HexToBin(tlvData.Value)));
+                }
+                else if ("1F4F".Equals(tlvData.Tag.ToUpper()))
+                {
+                    cardInfo.Tracklength = (Util.hexStringToByteArray(tlvData.Value));
+                }
+                else if ("1F50".Equals(tlvData.Tag.ToUpper()))
+                {
+                    cardInfo.OriginalTracklength = (Util.hexStringToByteArray(tlvData.Value));
+                    logger.error(Util.BinToHex(cardInfo.OriginalTracklength));
+                }
+                else if ("1F51".Equals(tlvData.Tag.ToUpper()))
+                {
+                    cardInfo.CardNo = (Encoding.ASCII.GetString(Util.HexToBin(tlvData.Value)));
+                }
+                else if ("1F52".Equals(tlvData.Tag.ToUpper()))
+                {
+                    cardInfo.CardSerial1 = (tlvData.Value);
+                }
+                else if ("1F53".Equals(tlvData.Tag.ToUpper()))
+                {
+                    cardInfo.CVM1 =(tlvData.Value);
+                }
+                else if ("1F56".Equals(tlvData.Tag.ToUpper()))
+                {
+                    cardInfo.setKSN(tlvData.Value);
+                }
+                else
+                {
+                }
+            }
         }
 
         /// <summary>
@@ -320,64 +485,7 @@ namespace bravaZo
                         dataStr = Util.BinToHex(data);
                         dataStr = dataStr.Substring(12);
                         logger.error("onGetTerminalInfo contentDataStr: " + dataStr);
-                        List<TlvData> dataList = Field55Test.parseFiled55Data(dataStr);
-                        foreach (TlvData tlvData in dataList)
-                        {
-
-                            // Tags are compared in upper case, so the parser's hex case does not
-                            // matter. Unlisted tags are skipped.
-                            if ("1F80".Equals(tlvData.getTag().ToUpper()))
-                            {
-                                // Some tags are stored as raw hex and others are decoded from hex
-                                // to ASCII. Each tag has its own form, and the listener sees it as
-                                // stored.
-                                terminalInfo.setTsn(tlvData.getValue());
-                            }
-                            else if ("1F81".Equals(tlvData.getTag().ToUpper()))
-                            {
-                                terminalInfo.setBluetoothMAC(Encoding.ASCII.GetString(Util.HexToBin(tlvData.getValue())));
-                            }
-                            else if ("1F82".Equals(tlvData.getTag().ToUpper()))
-                            {
-                                terminalInfo.setBluetoothVersion(tlvData.getValue());
-                            }
-                            else if ("1F83".Equals(tlvData.getTag().ToUpper()))
-                            {
-                                terminalInfo.setBluetoothName(Encoding.ASCII.GetString(Util.HexToBin(tlvData.getValue())));
-                            }
-                            else if ("1F84".Equals(tlvData.getTag().ToUpper()))
-                            {
-                                terminalInfo.setSoftVersion(Encoding.ASCII.GetString(Util.HexToBin(tlvData.getValue())));
-                            }
-                            else if ("1F85".Equals(tlvData.getTag().ToUpper()))
-                            {
-                                terminalInfo.setSoftVersionDate(Encoding.ASCII.GetString(Util.HexToBin(tlvData.getValue())));
-                            }
-                            else if ("1F86".Equals(tlvData.getTag().ToUpper()))
-                            {
-                                terminalInfo.setKernelVersion(Encoding.ASCII.GetString(Util.HexToBin(tlvData.getValue())));
-                            }
-                            else if ("1F87".Equals(tlvData.getTag().ToUpper()))
-                            {
-                                terminalInfo.setKernelDate(tlvData.getValue());
-                            }
-                            else if ("1F88".Equals(tlvData.getTag().ToUpper()))
-                            {
-                                terminalInfo.setHardwareVer(Encoding.ASCII.GetString(Util.HexToBin(tlvData.getValue())));
-                            }
-                            else if ("1F89".Equals(tlvData.getTag().ToUpper()))
-                            {
-                                terminalInfo.setFirmwareVer(tlvData.getValue());
-                            }
-                            else if ("1F44".Equals(tlvData.getTag().ToUpper()))
-                            {
-                                terminalInfo.setTerminalNo(tlvData.getValue());
-                            }
-                            else
-                            {
-                            }
-                        }
-
+                        setTerminalInfo(terminalInfo, dataStr);
                     }
                     catch (System.Exception)
                     {
@@ -596,98 +704,7 @@ namespace bravaZo
                                 string tmpdataStr = Util.BinToHex(tmpData);
                                 logger.debug("startEmvProcess tlvDataLen: " + tmpData.Length);
                                 
-                                // The whole TLV block is kept as hex, in addition to the fields
-                                // picked out of it below.
-                                cardInfo.EMVData1 = tmpdataStr;
-                                List<TlvData> tlvDataList = Field55Test.parseFiled55Data(tmpdataStr);
-                                foreach (TlvData tlvData in tlvDataList)
-                                {
-                                    if ("1F40".Equals(tlvData.Tag.ToUpper()))
-                                    {
-                                        cardInfo.OriginalTrack = (Util.hexStringToByteArray(tlvData.Value));
-                                    }
-                                    else if ("1F41".Equals(tlvData.Tag.ToUpper()))
-                                    {
-                                        // The first two hex digits are parsed as a decimal number,
-                                        // not as hex. Bits 0x07 give the card type and bit 0x08
-                                        // gives the online/offline flag. Example: "09" gives type
-                                        // 1 and flag 8. Non-decimal digits throw.
-                                        int cardType = int.Parse(tlvData.Value.Substring(0, 2));
-                                        cardInfo.CardType = (cardType & 0x07);
-                                        cardInfo.OnOrOff = (byte)(cardType & 0x08);
-                                        // The two later bytes exist only when the value has at
-                                        // least 6 hex characters. Each is built from two single
-                                        // decimal digits. For a digit d from 0 to 9, d & 0x10 is
-                                        // 0, so only the second digit remains.
-                                        if (tlvData.Value.Length >= 6)
-                                        {
-                                            cardInfo.NfcCompany = ((byte)((int.Parse(tlvData.Value.Substring(2, 1)) & 0x10)
-                                                    + int.Parse(tlvData.Value.Substring(3, 1))));
-                                            cardInfo.TradeChannel = ((byte)((int.Parse(tlvData.Value.Substring(4, 1)) & 0x10)
-                                                    + int.Parse(tlvData.Value.Substring(5, 1))));
-                                        }
-                                    }
-                                    else if ("1F42".Equals(tlvData.Tag.ToUpper()))
-                                    {
-                                        cardInfo.ControlModel = (tlvData.Value);
-                                    }
-                                    else if ("1F44".Equals(tlvData.Tag.ToUpper()))
-                                    {
-                                        cardInfo.TerimalNo = (tlvData.Value);
-                                    }
-                                    else if ("1F46".Equals(tlvData.Tag.ToUpper()))
-                                    {
-                                        // The value is parsed as a decimal integer and throws if
-                                        // it contains hex letters.
-                                        cardInfo.NfcTradeRespose = (int.Parse(tlvData.Value));
-                                    }
-                                    else if ("1F47".Equals(tlvData.Tag.ToUpper()))
-                                    {
-                                        cardInfo.Tracks = (Util.hexStringToByteArray(tlvData.Value));
-                                    }
-                                    else if ("1F48".Equals(tlvData.Tag.ToUpper()))
-                                    {
-                                        cardInfo.IcTracks = (Util.hexStringToByteArray(tlvData.Value));
-                                    }
-                                    else if ("1F4D".Equals(tlvData.Tag.ToUpper()))
-                                    {
-                                        cardInfo.PAN1 = (tlvData.Value);
-                                    }
-                                    else if ("1F4E".Equals(tlvData.Tag.ToUpper()))
-                                    {
-                                        // Expiry and card number arrive as ASCII carried in hex
-                                        // and are decoded to text.
-                                        cardInfo.CardexpiryDate = (Encoding.ASCII.GetString(Util.HexToBin(tlvData.Value)));
-                                    }
-                                    else if ("1F4F".Equals(tlvData.Tag.ToUpper()))
-                                    {
-                                        cardInfo.Tracklength = (Util.hexStringToByteArray(tlvData.Value));
-                                    }
-                                    else if ("1F50".Equals(tlvData.Tag.ToUpper()))
-                                    {
-                                        cardInfo.OriginalTracklength = (Util.hexStringToByteArray(tlvData.Value));
-                                        logger.error(Util.BinToHex(cardInfo.OriginalTracklength));
-                                    }
-                                    else if ("1F51".Equals(tlvData.Tag.ToUpper()))
-                                    {
-                                        cardInfo.CardNo = (Encoding.ASCII.GetString(Util.HexToBin(tlvData.Value)));
-                                    }
-                                    else if ("1F52".Equals(tlvData.Tag.ToUpper()))
-                                    {
-                                        cardInfo.CardSerial1 = (tlvData.Value);
-                                    }
-                                    else if ("1F53".Equals(tlvData.Tag.ToUpper()))
-                                    {
-                                        cardInfo.CVM1 =(tlvData.Value);
-                                    }
-                                    else if ("1F56".Equals(tlvData.Tag.ToUpper()))
-                                    {
-                                        cardInfo.setKSN(tlvData.Value);
-                                    }
-                                    else
-                                    {
-                                    }
-                                }
+                                setCardInfo(cardInfo, tmpdataStr);
                                 // The final result. This ends the wait, so no timeout is reported
                                 // after a card is read.
                                 mTerminalInfoListstener.onReadCard(cardInfo);
@@ -1139,9 +1156,7 @@ namespace bravaZo
                     ++i;
                     Thread.Sleep(TIME_INTERVAT);
                     logger.error("command: " + command);
-                    // This wait matches the AUTO_SHUTDOWM reply code, not the AID code used to
-                    // send.
-                    if (Util.BinToHex(I9Constant.AUTO_SHUTDOWM).ToUpper().Substring(2, 4).Equals(command)
+                    if (Util.BinToHex(I9Constant.AID).ToUpper().Substring(2, 4).Equals(command)
                             && data != null)
                     {
                         if (data == null)
@@ -1942,7 +1957,7 @@ namespace bravaZo
 
         /// <summary>
         /// Round-trip size test: success means the device reports the same length that was sent.
-        /// The status sits at index 5, and the wait matches the AUTO_SHUTDOWM reply code.
+        /// The status sits at index 5.
         /// </summary>
         public void testMassData(byte[] srcData)
         {
@@ -1969,7 +1984,7 @@ namespace bravaZo
                 {
                     ++i;
                     Thread.Sleep(TIME_INTERVAT);
-                    if (Util.BinToHex(I9Constant.AUTO_SHUTDOWM).ToUpper().Substring(2, 4).Equals(command)
+                    if (Util.BinToHex(I9Constant.MASS_DATA).ToUpper().Substring(2, 4).Equals(command)
                             && data != null)
                     {
 

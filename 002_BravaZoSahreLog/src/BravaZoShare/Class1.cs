@@ -109,12 +109,18 @@ namespace BravaZoShare
         {
             if (ldeviceType.Contains("I9"))
             {
+                // A pause after each download lets its reply clear the reading gate before the next one.
                 sdkController.downloadAIDParameters(buildEMVContactAID("A0000000041010"));
+                apiSleep(100);
                 sdkController.downloadAIDParameters(buildEMVContactAID("A0000000042203"));
+                apiSleep(100);
                 sdkController.downloadAIDParameters(buildEMVContactAID("A0000000043060"));
+                apiSleep(100);
                 
                 sdkController.downloadPublicKey(buildCAPublicKey("A000000004", 5));
+                apiSleep(100);
                 sdkController.downloadPublicKey(buildCAPublicKey("A000000004", 6));
+                apiSleep(100);
             }
             else
             {
