@@ -23,6 +23,7 @@ namespace BravaZo.Tests
             Console.SetOut(mOut);
             mLogger.setLog(true);
             mLogger.saveFile(true);
+            Directory.Delete(mPath, true);
         }
 
         private string file(string name)
