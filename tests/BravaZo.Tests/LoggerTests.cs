@@ -11,6 +11,7 @@ namespace BravaZo.Tests
         private readonly string mPath = Directory.CreateTempSubdirectory("bravaZo-log").FullName;
         private readonly StringWriter mConsole = new StringWriter();
         private readonly TextWriter mOut = Console.Out;
+        private readonly string mDefaultPath = SaveTextLog.path;
 
         public LoggerTests()
         {
@@ -21,6 +22,7 @@ namespace BravaZo.Tests
         public void Dispose()
         {
             Console.SetOut(mOut);
+            mLogger.setLogFilePath(mDefaultPath);
             mLogger.setLog(true);
             mLogger.saveFile(true);
             Directory.Delete(mPath, true);
