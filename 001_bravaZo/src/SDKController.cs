@@ -103,11 +103,11 @@ namespace bravaZo
                 {
                     int start = buffer.IndexOf(0x02);
                     buffer.RemoveRange(0, start < 0 ? buffer.Count : start);
-                    if (buffer.Count < 3 || buffer.Count < buffer[1] * 256 + buffer[2] + 4)
+                    int frameLen = buffer.Count < 3 ? -1 : buffer[1] * 256 + buffer[2] + 4;
+                    if (frameLen < 0 || buffer.Count < frameLen)
                     {
                         break;
                     }
-                    int frameLen = buffer[1] * 256 + buffer[2] + 4;
                     if (buffer[frameLen - 1] != 0x03)
                     {
                         buffer.RemoveAt(0);
