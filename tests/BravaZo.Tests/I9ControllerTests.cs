@@ -78,6 +78,16 @@ namespace BravaZo.Tests
             assertSuccess((int)enmExecuteType.ET_DOWNLOAD_PUBKEY);
             Assert.Equal("9F0607A0000000041010DF010100DF1105FE50BCA000DF160100DF170100", TERMINAL.Aids["A0000000041010"]);
             Assert.StartsWith("9F0605A0000000049F220105DF050420241231", TERMINAL.CaKeys["A00000000405"]);
+            // A key without expiry date or checksum is stored without them, and the next command
+            // is not refused.
+            CAPublicKey keyWithoutCheckSum = new CAPublicKey();
+            keyWithoutCheckSum.setRID("A000000003");
+            keyWithoutCheckSum.setCAPKI(9);
+            keyWithoutCheckSum.setModul("9D912248DE0A4E39");
+            keyWithoutCheckSum.setExponent("03");
+            CONTROLLER.downloadPublicKey(keyWithoutCheckSum);
+            assertSuccess((int)enmExecuteType.ET_DOWNLOAD_PUBKEY);
+            Assert.Equal("9F0605A0000000039F220109DF060100DF070100DF02089D912248DE0A4E39DF040103", TERMINAL.CaKeys["A00000000309"]);
 
             CONTROLLER.clearAIDParameters();
             assertSuccess((int)enmExecuteType.ET_CLEAR_AID);

@@ -1,3 +1,5 @@
+using System.Text;
+
 namespace bravaZo.TLVprocess
 {
     /// <summary>
@@ -35,6 +37,17 @@ namespace bravaZo.TLVprocess
                     : len < 0x100 ? "81" + Util.toHexString(len)
                     : "82" + Util.toHexString(len >> 8) + Util.toHexString(len);
             return Tag + lenHex + Value;
+        }
+
+        /// <summary>
+        /// Appends the element's hex text to tlv; a value that was never set is left out.
+        /// </summary>
+        public static void append(StringBuilder tlv, string tag, string value)
+        {
+            if (value != null)
+            {
+                tlv.Append(new TlvData(tag, value).toHex());
+            }
         }
     }
 }

@@ -52,29 +52,21 @@ namespace bravaZo.bean
                 return new byte[0];
             }
             StringBuilder tlv = new StringBuilder();
-            append(tlv, "9F06", mAID);
-            append(tlv, "9F09", mAppVerNum);
-            append(tlv, "DF01", Util.toHexString(mAsi));
-            append(tlv, "DF11", mTacDefault);
-            append(tlv, "DF12", mTacOnline);
-            append(tlv, "DF13", mTacDecline);
-            append(tlv, "9F1B", mFloorLimit);
-            append(tlv, "DF15", mThreshold);
-            append(tlv, "DF16", Util.toHexString(mMaxTargetPercent));
-            append(tlv, "DF17", Util.toHexString(mTargetPercent));
-            append(tlv, "DF14", mTermDDOL);
-            append(tlv, "9F7B", mVlptranslimit);
-            append(tlv, "DF21", mTermcvm_limit);
-            append(tlv, "DF19", mClessofflinelimitamt);
+            TlvData.append(tlv, "9F06", mAID);
+            TlvData.append(tlv, "9F09", mAppVerNum);
+            TlvData.append(tlv, "DF01", Util.toHexString(mAsi));
+            TlvData.append(tlv, "DF11", mTacDefault);
+            TlvData.append(tlv, "DF12", mTacOnline);
+            TlvData.append(tlv, "DF13", mTacDecline);
+            TlvData.append(tlv, "9F1B", mFloorLimit);
+            TlvData.append(tlv, "DF15", mThreshold);
+            TlvData.append(tlv, "DF16", Util.toHexString(mMaxTargetPercent));
+            TlvData.append(tlv, "DF17", Util.toHexString(mTargetPercent));
+            TlvData.append(tlv, "DF14", mTermDDOL);
+            TlvData.append(tlv, "9F7B", mVlptranslimit);
+            TlvData.append(tlv, "DF21", mTermcvm_limit);
+            TlvData.append(tlv, "DF19", mClessofflinelimitamt);
             return Util.HexToBin(tlv.ToString());
-        }
-
-        private static void append(StringBuilder tlv, string tag, string value)
-        {
-            if (value != null)
-            {
-                tlv.Append(new TlvData(tag, value).toHex());
-            }
         }
     }
 }

@@ -5,7 +5,8 @@ namespace bravaZo.bean
 {
     /// <summary>
     /// A certification authority's public key. getPubkey encodes it as TLV for the terminal to
-    /// store; a key whose RID was never set encodes to no bytes.
+    /// store; a key whose RID was never set encodes to no bytes, and any other value that was never
+    /// set is left out.
     /// </summary>
     public class CAPublicKey
     {
@@ -38,14 +39,14 @@ namespace bravaZo.bean
                 return new byte[0];
             }
             StringBuilder tlv = new StringBuilder();
-            tlv.Append(new TlvData("9F06", mRID).toHex());
-            tlv.Append(new TlvData("9F22", Util.toHexString(mCAPKI)).toHex());
-            tlv.Append(new TlvData("DF05", mExpireDate).toHex());
-            tlv.Append(new TlvData("DF06", Util.toHexString(mHashInd)).toHex());
-            tlv.Append(new TlvData("DF07", Util.toHexString(mArithInd)).toHex());
-            tlv.Append(new TlvData("DF02", mModul).toHex());
-            tlv.Append(new TlvData("DF04", mExponent).toHex());
-            tlv.Append(new TlvData("DF03", mCheckSum).toHex());
+            TlvData.append(tlv, "9F06", mRID);
+            TlvData.append(tlv, "9F22", Util.toHexString(mCAPKI));
+            TlvData.append(tlv, "DF05", mExpireDate);
+            TlvData.append(tlv, "DF06", Util.toHexString(mHashInd));
+            TlvData.append(tlv, "DF07", Util.toHexString(mArithInd));
+            TlvData.append(tlv, "DF02", mModul);
+            TlvData.append(tlv, "DF04", mExponent);
+            TlvData.append(tlv, "DF03", mCheckSum);
             return Util.HexToBin(tlv.ToString());
         }
     }
