@@ -27,11 +27,9 @@ namespace BravaZoExample
             bravaZo.getTerminalInfo();
             print("getTerminalInfo", bravaZo.getReadMsg(out msg, 10), msg);
             // Each download's result ends one of the pauses inside updateAIDAndCaKey; a wait of 0
-            // returns at once with the last of them, and its status is always Status_TimeOut, so
-            // the message alone is printed.
+            // returns at once with the last of them.
             bravaZo.updateAIDAndCaKey();
-            bravaZo.getReadMsg(out msg, 0);
-            Console.WriteLine("updateAIDAndCaKey (last download): " + msg);
+            print("updateAIDAndCaKey (last download)", bravaZo.getReadMsg(out msg, 0), msg);
             bravaZo.processSwipeCard(args.Length > 2 ? args[2] : "1000", args.Length > 3 ? args[3] : "Sale");
             print("processSwipeCard", bravaZo.getReadMsg(out msg, 60), msg);
             bravaZo.close();

@@ -29,6 +29,8 @@ namespace bravaZo
             }
             else
             {
+                // A copy, so the caller's array is left as it was.
+                data = data.ToArray();
                 for (int i = 0; i < k1.Length; i++)
                     data[data.Length - 16 + i] ^= k1[i];
             }

@@ -475,6 +475,8 @@ namespace bravaZo
                     }
                     catch (System.Exception)
                     {
+                        mTerminalInfoListstener.onError(ErrorCode.ERROR_CODE_203, "data parse error");
+                        return;
                     }
                 }
                 else if (ver == 0x01)
@@ -489,12 +491,12 @@ namespace bravaZo
                     }
                     catch (System.Exception)
                     {
-                        // On a TLV parse failure an error is reported, and then onGetTerminalInfo
-                        // is still called with whatever was set.
+                        // On a TLV parse failure only the error is reported.
                         mTerminalInfoListstener.onError(data[pos], "onGetTerminalInfo error, error code: " + Util.BinToHex(new byte[] { data[pos] }));
+                        return;
                     }
                 }
-                // Reached for both layouts, even after a failure.
+                // Reached for both layouts when their fields were read.
                 mTerminalInfoListstener.onGetTerminalInfo(terminalInfo);
             }
             else
@@ -1396,14 +1398,14 @@ namespace bravaZo
                         logger.error("powerOnAPDU dataStr: " + dataStr);
                         int pos = 3;
                         // Bytes 02 E1 00 at indexes 4 to 6 are the power-on confirmation. This
-                        // marks the channel open and ends the wait. The timeout is still reported
-                        // afterwards, because isTimeOut stays true.
+                        // marks the channel open and ends the wait without a timeout.
                         if (data.Length > 6 && data[4] == 0x02
                                 && data[5] == unchecked((byte)0xE1) && data[6] == unchecked((byte)0x00))
                         {
                             logger.error("powerOnAPDU powerOffAPDU");
                             apduStatus = true;
                             mTerminalInfoListstener.onExecuteSuccess((int)enmExecuteType.ET_OPEN_APDU);
+                            isTimeOut = false;
                             break;
                         }
                         // "Waiting for card" is a progress frame. The reply is cleared and the
@@ -1415,7 +1417,7 @@ namespace bravaZo
                             data = null;
                             continue;
                         }
-                        int tlvDataLen = HasBytes(data, pos, 2) ? (0xFF & data[pos]) * 256 + 0xFF & data[pos + 1] : -1;
+                        int tlvDataLen = HasBytes(data, pos, 2) ? (0xFF & data[pos]) * 256 + (0xFF & data[pos + 1]) : -1;
                         pos = pos + 2;
                         // Requires the card-type byte and the stated number of bytes after it.
                         if (!HasBytes(data, pos, 1) || !HasBytes(data, pos + 1, tlvDataLen))
@@ -1548,7 +1550,7 @@ namespace bravaZo
                         if (data[pos] == 0x00)
                         {
                             pos = pos + 1;
-                            int tlvDataLen = HasBytes(data, pos, 2) ? (0xFF & data[pos]) * 256 + 0xFF & data[pos + 1] : -1;
+                            int tlvDataLen = HasBytes(data, pos, 2) ? (0xFF & data[pos]) * 256 + (0xFF & data[pos + 1]) : -1;
                             pos = pos + 2;
                             // At least two bytes are needed to read the level.
                             if (tlvDataLen < 2 || !HasBytes(data, pos, tlvDataLen))
@@ -1646,7 +1648,7 @@ namespace bravaZo
                         if (data[pos] == 0x00)
                         {
                             pos = pos + 1;
-                            int tlvDataLen = HasBytes(data, pos, 2) ? (0xFF & data[pos]) * 256 + 0xFF & data[pos + 1] : -1;
+                            int tlvDataLen = HasBytes(data, pos, 2) ? (0xFF & data[pos]) * 256 + (0xFF & data[pos + 1]) : -1;
                             pos = pos + 2;
                             if (!HasBytes(data, pos, tlvDataLen))
                             {
@@ -1722,7 +1724,7 @@ namespace bravaZo
                         if (data[pos] == 0x00)
                         {
                             pos = pos + 1;
-                            int tlvDataLen = HasBytes(data, pos, 2) ? (0xFF & data[pos]) * 256 + 0xFF & data[pos + 1] : -1;
+                            int tlvDataLen = HasBytes(data, pos, 2) ? (0xFF & data[pos]) * 256 + (0xFF & data[pos + 1]) : -1;
                             pos = pos + 2;
                             if (!HasBytes(data, pos, tlvDataLen))
                             {
@@ -1918,7 +1920,7 @@ namespace bravaZo
                         if (data[pos] == 0x00)
                         {
                             pos = pos + 1;
-                            int dateLen = HasBytes(data, pos, 2) ? (0xFF & data[pos]) * 256 + 0xFF & data[pos + 1] : -1;
+                            int dateLen = HasBytes(data, pos, 2) ? (0xFF & data[pos]) * 256 + (0xFF & data[pos + 1]) : -1;
                             pos = pos + 2;
                             logger.error("getTerminalDateTime dateLen: " + dateLen);
                             if (!HasBytes(data, pos, dateLen))

@@ -33,6 +33,7 @@ namespace BravaZo.Tests
         public I9ControllerTests()
         {
             TERMINAL.FailStatus = 0;
+            TERMINAL.Silent = false;
             LISTENER.clear();
         }
 
@@ -110,6 +111,15 @@ namespace BravaZo.Tests
             Assert.Equal(new[] { "9000", "6A82", "6D00" }, answers.Select(Util.BinToHex));
             CONTROLLER.powerOffAPDU();
             assertSuccess((int)enmExecuteType.ET_OPEN_APDU);
+            // The power-on confirmation (02 E1 00 behind the status) is a success and no timeout
+            // follows it.
+            TERMINAL.Silent = true;
+            CONTROLLER.powerOnAPDU(0, 0);
+            CONTROLLER.DataInterface1.OnDataCallback("02E0", "0200070002E00002E10003");
+            assertSuccess((int)enmExecuteType.ET_OPEN_APDU);
+            TERMINAL.Silent = false;
+            CONTROLLER.getBatteryPower();
+            LISTENER.next("onGetBatteryPower");
         }
 
         [Fact]

@@ -47,8 +47,8 @@ namespace BravaZoShare.Tests
         }
 
         /// <summary>
-        /// Starts getReadMsg first and makes the calls while it waits, for results that would land
-        /// before a later wait begins.
+        /// Starts getReadMsg first and makes the calls while it waits, as a program whose wait runs
+        /// on another thread does.
         /// </summary>
         private string readWhile(Action calls, READ_STATUS expected)
         {
@@ -90,6 +90,10 @@ namespace BravaZoShare.Tests
             Assert.Contains("KernelVer:" + Terminal.KERNEL_VERSION, msg);
             Assert.Contains("HardwareVer:" + Terminal.HARDWARE_VERSION, msg);
             Assert.Contains("BluetoothName:" + Terminal.BLUETOOTH_NAME, msg);
+            // A result that lands before the wait begins is still returned, even by a wait of 0.
+            mBravaZo.getTerminalInfo();
+            Thread.Sleep(500);
+            Assert.Equal(msg, read(READ_STATUS.Status_Success, 0));
         }
 
         [Theory]

@@ -19,7 +19,12 @@ namespace BravaZoShare
         /// getReadMsg hands out this same builder, not a copy.
         /// </summary>
         private static System.Text.StringBuilder readMsg;
-        private static READ_STATUS readStatus;
+        /// <summary>
+        /// Status_Wait until a result is published. Each call whose result getReadMsg waits for
+        /// sets it back to Status_Wait before it starts, and getReadMsg takes the result.
+        /// </summary>
+        private static volatile READ_STATUS readStatus;
+        private static readonly object mReadLock = new object();
         private static String ldeviceType;
         private bravaZo.TerminalInfoListstener mTerminalInfoListstener;
 
@@ -34,8 +39,11 @@ namespace BravaZoShare
         /// </summary>
         public static void setReadMsg(String msg, READ_STATUS status)
         {
-            readMsg = new System.Text.StringBuilder(msg);
-            readStatus = status;
+            lock (mReadLock)
+            {
+                readMsg = new System.Text.StringBuilder(msg);
+                readStatus = status;
+            }
         }
 
         public Cloud9BravaZo()
@@ -92,6 +100,7 @@ namespace BravaZoShare
         public void stopTrade()
         {
             LocalLogger("stopTrade");
+            readStatus = READ_STATUS.Status_Wait;
             if (ldeviceType.Contains("I9"))
             {
                 sdkController.stopTrade();
@@ -156,9 +165,10 @@ namespace BravaZoShare
         }
 
         /// <summary>
-        /// Blocks up to timeout seconds in 100 ms steps, e.g. timeout 30 gives at most 300 polls.
-        /// Returns the READ_STATUS value as an int; msg is the last text stored by setReadMsg,
-        /// which may be null or left over from an earlier call when the wait times out.
+        /// Blocks up to timeout seconds in 100 ms steps, e.g. timeout 30 gives at most 300 polls,
+        /// unless a result has already arrived; it takes that result, so the next call waits for a
+        /// new one. Returns the READ_STATUS value as an int; msg is the last text stored by
+        /// setReadMsg, which may be null or left over from an earlier call when the wait times out.
         /// </summary>
         public int getReadMsg(out System.Text.StringBuilder msg, int timeout)
         {
@@ -166,29 +176,33 @@ namespace BravaZoShare
 
             int timeTemp = timeout * 1000;
             int tempcount = 100;
-            // Resetting here means a result that arrived before this call is lost; start the card
-            // read only after the wait begins or accept that risk.
-            readStatus = READ_STATUS.Status_Wait;
             while ((READ_STATUS.Status_Wait == readStatus) && (0 < timeTemp))
             {
                 Thread.Sleep(tempcount);
                 timeTemp = timeTemp - tempcount;
             }
 
-            // A result arriving in the final poll still leaves timeTemp at 0, so it is reported as
-            // a timeout.
-            if (timeTemp <= 0)
+            READ_STATUS status;
+            lock (mReadLock)
             {
-                readStatus = READ_STATUS.Status_TimeOut;
+                // Only a wait that ends with no result is a timeout.
+                if (READ_STATUS.Status_Wait == readStatus)
+                {
+                    readStatus = READ_STATUS.Status_TimeOut;
+                }
+                msg = readMsg;
+                status = readStatus;
+                // The result is taken, so the next call waits for a new one.
+                readStatus = READ_STATUS.Status_Wait;
             }
-            msg = readMsg;
-            LocalLogger("Return Status:" + readStatus.ToString());
-            return (int)readStatus;
+            LocalLogger("Return Status:" + status.ToString());
+            return (int)status;
         }
 
         public void getTerminalInfo()
         {
             LocalLogger("getTerminalInfo");
+            readStatus = READ_STATUS.Status_Wait;
             if (ldeviceType.Contains("I9"))
             {
                 sdkController.GetTerminalInfo();
@@ -203,6 +217,7 @@ namespace BravaZoShare
         public void processSwipeCard(String amount, String tranType)
         {
             LocalLogger("processSwipeCard: amount="+amount+", TransType=" + tranType);
+            readStatus = READ_STATUS.Status_Wait;
             if (ldeviceType.Contains("I9"))
             {
                 i9processSwipeCard(amount);
