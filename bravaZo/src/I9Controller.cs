@@ -160,7 +160,7 @@ namespace bravaZo
             {
                 if ("1F40".Equals(tlvData.Tag.ToUpper()))
                 {
-                    cardInfo.OriginalTrack = (Util.hexStringToByteArray(tlvData.Value));
+                    cardInfo.OriginalTrack = Util.hexStringToByteArray(tlvData.Value);
                 }
                 else if ("1F41".Equals(tlvData.Tag.ToUpper()))
                 {
@@ -169,7 +169,7 @@ namespace bravaZo
                     // gives the online/offline flag. Example: "09" gives type
                     // 1 and flag 8. Non-decimal digits throw.
                     int cardType = int.Parse(tlvData.Value.Substring(0, 2));
-                    cardInfo.CardType = (cardType & 0x07);
+                    cardInfo.CardType = cardType & 0x07;
                     cardInfo.OnOrOff = (byte)(cardType & 0x08);
                     // The two later bytes exist only when the value has at
                     // least 6 hex characters. Each is built from two single
@@ -177,64 +177,64 @@ namespace bravaZo
                     // 0, so only the second digit remains.
                     if (tlvData.Value.Length >= 6)
                     {
-                        cardInfo.NfcCompany = ((byte)((int.Parse(tlvData.Value.Substring(2, 1)) & 0x10)
-                                + int.Parse(tlvData.Value.Substring(3, 1))));
-                        cardInfo.TradeChannel = ((byte)((int.Parse(tlvData.Value.Substring(4, 1)) & 0x10)
-                                + int.Parse(tlvData.Value.Substring(5, 1))));
+                        cardInfo.NfcCompany = (byte)((int.Parse(tlvData.Value.Substring(2, 1)) & 0x10)
+                                + int.Parse(tlvData.Value.Substring(3, 1)));
+                        cardInfo.TradeChannel = (byte)((int.Parse(tlvData.Value.Substring(4, 1)) & 0x10)
+                                + int.Parse(tlvData.Value.Substring(5, 1)));
                     }
                 }
                 else if ("1F42".Equals(tlvData.Tag.ToUpper()))
                 {
-                    cardInfo.ControlModel = (tlvData.Value);
+                    cardInfo.ControlModel = tlvData.Value;
                 }
                 else if ("1F44".Equals(tlvData.Tag.ToUpper()))
                 {
-                    cardInfo.TerimalNo = (tlvData.Value);
+                    cardInfo.TerimalNo = tlvData.Value;
                 }
                 else if ("1F46".Equals(tlvData.Tag.ToUpper()))
                 {
                     // The value is parsed as a decimal integer and throws if
                     // it contains hex letters.
-                    cardInfo.NfcTradeRespose = (int.Parse(tlvData.Value));
+                    cardInfo.NfcTradeRespose = int.Parse(tlvData.Value);
                 }
                 else if ("1F47".Equals(tlvData.Tag.ToUpper()))
                 {
-                    cardInfo.Tracks = (Util.hexStringToByteArray(tlvData.Value));
+                    cardInfo.Tracks = Util.hexStringToByteArray(tlvData.Value);
                 }
                 else if ("1F48".Equals(tlvData.Tag.ToUpper()))
                 {
-                    cardInfo.IcTracks = (Util.hexStringToByteArray(tlvData.Value));
+                    cardInfo.IcTracks = Util.hexStringToByteArray(tlvData.Value);
                 }
                 else if ("1F4D".Equals(tlvData.Tag.ToUpper()))
                 {
-                    cardInfo.PAN1 = (tlvData.Value);
+                    cardInfo.PAN1 = tlvData.Value;
                 }
                 else if ("1F4E".Equals(tlvData.Tag.ToUpper()))
                 {
                     // Expiry and card number arrive as ASCII carried in hex
                     // and are decoded to text.
-                    cardInfo.CardexpiryDate = (Encoding.ASCII.GetString(Util.HexToBin(tlvData.Value)));
+                    cardInfo.CardexpiryDate = Encoding.ASCII.GetString(Util.HexToBin(tlvData.Value));
                 }
                 else if ("1F4F".Equals(tlvData.Tag.ToUpper()))
                 {
-                    cardInfo.Tracklength = (Util.hexStringToByteArray(tlvData.Value));
+                    cardInfo.Tracklength = Util.hexStringToByteArray(tlvData.Value);
                 }
                 else if ("1F50".Equals(tlvData.Tag.ToUpper()))
                 {
-                    cardInfo.OriginalTracklength = (Util.hexStringToByteArray(tlvData.Value));
+                    cardInfo.OriginalTracklength = Util.hexStringToByteArray(tlvData.Value);
                     logger.error(Util.BinToHex(cardInfo.OriginalTracklength));
                 }
                 else if ("1F51".Equals(tlvData.Tag.ToUpper()))
                 {
-                    cardInfo.CardNo = (Encoding.ASCII.GetString(Util.HexToBin(tlvData.Value)));
+                    cardInfo.CardNo = Encoding.ASCII.GetString(Util.HexToBin(tlvData.Value));
                 }
                 else if ("1F52".Equals(tlvData.Tag.ToUpper()))
                 {
-                    cardInfo.CardSerial1 = (tlvData.Value);
+                    cardInfo.CardSerial1 = tlvData.Value;
                 }
                 else if ("1F53".Equals(tlvData.Tag.ToUpper()))
                 {
-                    cardInfo.CVM1 =(tlvData.Value);
+                    cardInfo.CVM1 = tlvData.Value;
                 }
                 else if ("1F56".Equals(tlvData.Tag.ToUpper()))
                 {
@@ -322,7 +322,7 @@ namespace bravaZo
                     {
                         // Skips two bytes before the terminal type byte.
                         pos += 2;
-                        int terminalType = (int)data[pos];
+                        int terminalType = data[pos];
                         terminalInfo.TerminalType = terminalType;
                         ++pos;
                         // Skips one byte after the terminal type.
@@ -332,9 +332,9 @@ namespace bravaZo
                         // follows. The fields are read in bit order, first dataFlag from 0x01 to
                         // 0x80, then dataFlag2 from 0x01 to 0x20. Reordering these blocks would
                         // misread every later field.
-                        int dataFlag = (int)data[pos];
+                        int dataFlag = data[pos];
                         ++pos;
-                        int dataFlag2 = (int)data[pos];
+                        int dataFlag2 = data[pos];
                         ++pos;
                         logger.error("dataFlag: " + Util.BinToHex(new byte[] { (byte)dataFlag }));
                         logger.error("dataFlag2: " + Util.BinToHex(new byte[] { (byte)dataFlag2 }));
@@ -343,7 +343,7 @@ namespace bravaZo
                         // fields.
                         if ((dataFlag & 0x01) == 0x01)
                         {
-                            int dataLen = (int)data[pos];
+                            int dataLen = data[pos];
                             ++pos;
                             byte[] tmpData = new byte[dataLen];
                             Array.Copy(data, pos, tmpData, 0, dataLen);
@@ -354,7 +354,7 @@ namespace bravaZo
                         }
                         if ((dataFlag & 0x02) == 0x02)
                         {
-                            int dataLen = (int)data[pos];
+                            int dataLen = data[pos];
                             ++pos;
                             byte[] tmpData = new byte[dataLen];
                             Array.Copy(data, pos, tmpData, 0, dataLen);
@@ -363,7 +363,7 @@ namespace bravaZo
                         }
                         if ((dataFlag & 0x04) == 0x04)
                         {
-                            int dataLen = (int)data[pos];
+                            int dataLen = data[pos];
                             ++pos;
                             byte[] tmpData = new byte[dataLen];
                             Array.Copy(data, pos, tmpData, 0, dataLen);
@@ -372,7 +372,7 @@ namespace bravaZo
                         }
                         if ((dataFlag & 0x08) == 0x08)
                         {
-                            int dataLen = (int)data[pos];
+                            int dataLen = data[pos];
                             ++pos;
                             byte[] tmpData = new byte[dataLen];
                             Array.Copy(data, pos, tmpData, 0, dataLen);
@@ -381,7 +381,7 @@ namespace bravaZo
                         }
                         if ((dataFlag & 0x10) == 0x10)
                         {
-                            int dataLen = (int)data[pos];
+                            int dataLen = data[pos];
                             ++pos;
                             byte[] tmpData = new byte[dataLen];
                             Array.Copy(data, pos, tmpData, 0, dataLen);
@@ -390,7 +390,7 @@ namespace bravaZo
                         }
                         if ((dataFlag & 0x20) == 0x20)
                         {
-                            int dataLen = (int)data[pos];
+                            int dataLen = data[pos];
                             ++pos;
                             byte[] tmpData = new byte[dataLen];
                             Array.Copy(data, pos, tmpData, 0, dataLen);
@@ -399,7 +399,7 @@ namespace bravaZo
                         }
                         if ((dataFlag & 0x40) == 0x40)
                         {
-                            int dataLen = (int)data[pos];
+                            int dataLen = data[pos];
                             ++pos;
                             byte[] tmpData = new byte[dataLen];
                             Array.Copy(data, pos, tmpData, 0, dataLen);
@@ -408,7 +408,7 @@ namespace bravaZo
                         }
                         if ((dataFlag & 0x80) == 0x80)
                         {
-                            int dataLen = (int)data[pos];
+                            int dataLen = data[pos];
                             ++pos;
                             byte[] tmpData = new byte[dataLen];
                             Array.Copy(data, pos, tmpData, 0, dataLen);
@@ -420,7 +420,7 @@ namespace bravaZo
                         // the first bitmap.
                         if ((dataFlag2 & 0x01) == 0x01)
                         {
-                            int dataLen = (int)data[pos];
+                            int dataLen = data[pos];
                             ++pos;
                             byte[] tmpData = new byte[dataLen];
                             Array.Copy(data, pos, tmpData, 0, dataLen);
@@ -429,7 +429,7 @@ namespace bravaZo
                         }
                         if ((dataFlag2 & 0x02) == 0x02)
                         {
-                            int dataLen = (int)data[pos];
+                            int dataLen = data[pos];
                             ++pos;
                             byte[] tmpData = new byte[dataLen];
                             Array.Copy(data, pos, tmpData, 0, dataLen);
@@ -438,7 +438,7 @@ namespace bravaZo
                         }
                         if ((dataFlag2 & 0x04) == 0x04)
                         {
-                            int dataLen = (int)data[pos];
+                            int dataLen = data[pos];
                             ++pos;
                             byte[] tmpData = new byte[dataLen];
                             Array.Copy(data, pos, tmpData, 0, dataLen);
@@ -447,7 +447,7 @@ namespace bravaZo
                         }
                         if ((dataFlag2 & 0x08) == 0x08)
                         {
-                            int dataLen = (int)data[pos];
+                            int dataLen = data[pos];
                             ++pos;
                             byte[] tmpData = new byte[dataLen];
                             Array.Copy(data, pos, tmpData, 0, dataLen);
@@ -456,7 +456,7 @@ namespace bravaZo
                         }
                         if ((dataFlag2 & 0x10) == 0x10)
                         {
-                            int dataLen = (int)data[pos];
+                            int dataLen = data[pos];
                             ++pos;
                             byte[] tmpData = new byte[dataLen];
                             Array.Copy(data, pos, tmpData, 0, dataLen);
@@ -465,7 +465,7 @@ namespace bravaZo
                         }
                         if ((dataFlag2 & 0x20) == 0x20)
                         {
-                            int dataLen = (int)data[pos];
+                            int dataLen = data[pos];
                             ++pos;
                             byte[] tmpData = new byte[dataLen];
                             Array.Copy(data, pos, tmpData, 0, dataLen);
@@ -601,50 +601,50 @@ namespace bravaZo
                         // Only replies whose bytes 1 and 2 are 02 A0 are examined. Other replies
                         // with the right command code are left in place and polled again.
                         if (data[pos - 2] == 0x02
-                                && data[pos - 1] == unchecked((byte)0xA0))
+                                && data[pos - 1] == 0xA0)
                         {
                             // Progress statuses such as insert, waiting for PIN or waiting for
                             // card, and some errors, clear the reply but keep waiting, because the
                             // device sends further frames for the same transaction. Only the cases
                             // that break end the wait.
-                            if (data[pos] == unchecked((byte)0x84))
+                            if (data[pos] == 0x84)
                             {
                                 mTerminalInfoListstener.onICCardInsertion();
                                 command = null;
                                 data = null;
                             }
-                            else if (data[pos] == unchecked((byte)0x86))
+                            else if (data[pos] == 0x86)
                             {
                                 mTerminalInfoListstener.onError(ErrorCode.ERROR_CODE_213, "startEmvProcess error, data: " + Util.BinToHex(data));
                                 command = null;
                                 data = null;
                             }
-                            else if (data[pos] == unchecked((byte)0x88))
+                            else if (data[pos] == 0x88)
                             {
                                 mTerminalInfoListstener.onWaitingPin();
                                 command = null;
                                 data = null;
                             }
-                            else if (data[pos] == unchecked((byte)0x80))
+                            else if (data[pos] == 0x80)
                             {
                                 mTerminalInfoListstener.onWaitingcard();
                                 command = null;
                                 data = null;
                             }
-                            else if (data[pos] == unchecked((byte)0x8A))
+                            else if (data[pos] == 0x8A)
                             {
                                 logger.debug("nfc");
                                 mTerminalInfoListstener.onNFCCardDetection();
                                 command = null;
                                 data = null;
                             }
-                            else if (data[pos] == unchecked((byte)0x8B))
+                            else if (data[pos] == 0x8B)
                             {
                                 mTerminalInfoListstener.onError(ErrorCode.ERROR_CODE_213, "startEmvProcess error, data: " + Util.BinToHex(data));
                                 command = null;
                                 data = null;
                             }
-                            else if (data[pos] == unchecked((byte)0xD4))
+                            else if (data[pos] == 0xD4)
                             {
                                 // 0xD4 ends the transaction. Setting isTimeOut false stops a
                                 // second, timeout-style callback.
@@ -654,20 +654,20 @@ namespace bravaZo
                                 isTimeOut = false;
                                 break;
                             }
-                            else if (data[pos] == unchecked((byte)0x86))
+                            else if (data[pos] == 0x86)
                             {
                                 mTerminalInfoListstener.onError(ErrorCode.ERROR_CODE_213, "startEmvProcess error 86 , data: " + Util.BinToHex(data));
                                 command = null;
                                 data = null;
                                 break;
                             }
-                            else if (data[pos] == unchecked((byte)0x87))
+                            else if (data[pos] == 0x87)
                             {
                                 mTerminalInfoListstener.onError(ErrorCode.ERROR_CODE_213, "startEmvProcess error 87, data: " + Util.BinToHex(data));
                                 command = null;
                                 data = null;
                             }
-                            else if (data[pos] == unchecked((byte)0x01))
+                            else if (data[pos] == 0x01)
                             {
                                 // 0x01 is a timeout reported by the device. It is forwarded as
                                 // onTimeOut once, and the local timeout is suppressed.
@@ -677,7 +677,7 @@ namespace bravaZo
                                 isTimeOut = false;
                                 break;
                             }
-                            else if (data[pos] == unchecked((byte)0x91))
+                            else if (data[pos] == 0x91)
                             {
                                 mTerminalInfoListstener.onError(ErrorCode.ERROR_CODE_213, "startEmvProcess error, data: " + Util.BinToHex(data));
                                 command = null;
@@ -903,8 +903,8 @@ namespace bravaZo
             // Operation bytes 1,1. Other calls send 1,0 (clearAIDParameters), 0,1
             // (downloadPublicKey) and 0,0 (clearPublicKey) on the same AID command. The first byte
             // chooses the parameter kind and the second the action.
-            sendData[offset] = (byte)1;
-            sendData[offset + 1] = (byte)1;
+            sendData[offset] = 1;
+            sendData[offset + 1] = 1;
             offset += 2;
             Array.Copy(aIDParameters.getAIDDate(), 0, sendData, offset,
                     aIDParameters.getAIDDate().Length);
@@ -990,9 +990,9 @@ namespace bravaZo
             sendData[offset] = (byte)((aIDParameters.getAIDDate().Length + 2) / 256);
             sendData[offset + 1] = (byte)((aIDParameters.getAIDDate().Length + 2) % 256);
             offset += 2;
-            sendData[offset] = (byte)1;
+            sendData[offset] = 1;
             // The second operation byte is 0 here, against 1 in downloadAIDParameters.
-            sendData[offset + 1] = (byte)0;
+            sendData[offset + 1] = 0;
             offset += 2;
             Array.Copy(aIDParameters.getAIDDate(), 0, sendData, offset,
                     aIDParameters.getAIDDate().Length);
@@ -1066,8 +1066,8 @@ namespace bravaZo
             sendData[offset] = (byte)((caPublicKey.getPubkey().Length + 2) / 256);
             sendData[offset + 1] = (byte)((caPublicKey.getPubkey().Length + 2) % 256);
             offset += 2;
-            sendData[offset] = (byte)0;
-            sendData[offset + 1] = (byte)1;
+            sendData[offset] = 0;
+            sendData[offset + 1] = 1;
             offset += 2;
             Array.Copy(caPublicKey.getPubkey(), 0, sendData, offset, caPublicKey.getPubkey().Length);
             SendData(sendData);
@@ -1144,8 +1144,8 @@ namespace bravaZo
             sendData[offset] = (byte)((caPublicKey.getPubkey().Length + 2) / 256);
             sendData[offset + 1] = (byte)((caPublicKey.getPubkey().Length + 2) % 256);
             offset += 2;
-            sendData[offset] = (byte)0;
-            sendData[offset + 1] = (byte)0;
+            sendData[offset] = 0;
+            sendData[offset + 1] = 0;
             offset += 2;
             Array.Copy(caPublicKey.getPubkey(), 0, sendData, offset, caPublicKey.getPubkey().Length);
             SendData(sendData);
@@ -1313,7 +1313,7 @@ namespace bravaZo
                                 mTerminalInfoListstener.onError(ErrorCode.ERROR_CODE_203, "data parse error");
                             }
                         }
-                        else if (data[pos] == unchecked((byte)0x86))
+                        else if (data[pos] == 0x86)
                         {
                             // For status 0x86 the whole raw reply is reported as hex when it
                             // carries more than two bytes of detail. Otherwise the message is
@@ -1400,7 +1400,7 @@ namespace bravaZo
                         // Bytes 02 E1 00 at indexes 4 to 6 are the power-on confirmation. This
                         // marks the channel open and ends the wait without a timeout.
                         if (data.Length > 6 && data[4] == 0x02
-                                && data[5] == unchecked((byte)0xE1) && data[6] == unchecked((byte)0x00))
+                                && data[5] == 0xE1 && data[6] == 0x00)
                         {
                             logger.error("powerOnAPDU powerOffAPDU");
                             apduStatus = true;
@@ -1410,7 +1410,7 @@ namespace bravaZo
                         }
                         // "Waiting for card" is a progress frame. The reply is cleared and the
                         // wait continues.
-                        if (data[pos] == unchecked((byte)0x80))
+                        if (data[pos] == 0x80)
                         {
                             mTerminalInfoListstener.onWaitingcard();
                             command = null;
@@ -1776,7 +1776,7 @@ namespace bravaZo
             {
                 resData = new byte[2 + resSrc.Length];
                 resLen = resData.Length;
-                resData[0] = (byte)0x8A;
+                resData[0] = 0x8A;
                 resData[1] = (byte)resSrc.Length;
                 Array.Copy(resSrc, 0, resData, 2, resSrc.Length);
             }

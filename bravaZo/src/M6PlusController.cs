@@ -108,22 +108,22 @@ namespace bravaZo
             Array.Copy(tradeData, 0, sendData, offset + 3, tradeData.Length);
             execute(M6PlusConstant.READ_CARD, sendData, timeOut, true, reply => {
                 int pos = 3;
-                if (reply[pos] == unchecked((byte)0x80))
+                if (reply[pos] == 0x80)
                 {
                     mTerminalInfoListstener.onWaitingcard();
                     return false;
                 }
-                else if (reply[pos] == unchecked((byte)0x84))
+                else if (reply[pos] == 0x84)
                 {
                     mTerminalInfoListstener.onICCardInsertion();
                     return false;
                 }
-                else if (reply[pos] == unchecked((byte)0x88))
+                else if (reply[pos] == 0x88)
                 {
                     mTerminalInfoListstener.onWaitingPin();
                     return false;
                 }
-                else if (reply[pos] == unchecked((byte)0x8A))
+                else if (reply[pos] == 0x8A)
                 {
                     mTerminalInfoListstener.onNFCCardDetection();
                     return false;
