@@ -298,9 +298,8 @@ namespace BravaZoShare
             String emv_addParam = bravaZo.TradeTag.TAG_9C + "01" + medType + bravaZo.TradeTag.TAG_9F1A + "02" + curCode + bravaZo.TradeTag.TAG_5F2A + "02" + reference_CurrCode;
             // "0D" is 13 bytes: 9C(1)+01+1, 9F1A(2)+01+2, 5F2A(2)+01+2 = 3+5+5.
             emv_param.Append(bravaZo.TradeTag.TAG_1F09).Append("0D").Append(emv_addParam);
-            String amountValue = amount;
-            String hexAmount = bravaZo.Util.toHexString(amountValue.Length);
-            emv_param.Append(bravaZo.TradeTag.TAG_1F08).Append(hexAmount).Append(bravaZo.Util.strToAcsII(amountValue));
+            String hexAmount = bravaZo.Util.toHexString(amount.Length);
+            emv_param.Append(bravaZo.TradeTag.TAG_1F08).Append(hexAmount).Append(bravaZo.Util.strToAcsII(amount));
             emv_param.Append(bravaZo.TradeTag.TAG_1F0A).Append("02").Append("3839");
             LocalLogger(emv_param.ToString());
             sdkController.startEmvProcess(50, bravaZo.Util.HexToBin(emv_param.ToString()));

@@ -140,9 +140,6 @@ namespace bravaZo
                 {
                     terminalInfo.setTerminalNo(tlvData.getValue());
                 }
-                else
-                {
-                }
             }
         }
 
@@ -239,9 +236,6 @@ namespace bravaZo
                 else if ("1F56".Equals(tlvData.Tag.ToUpper()))
                 {
                     cardInfo.setKSN(tlvData.Value);
-                }
-                else
-                {
                 }
             }
         }
@@ -1204,7 +1198,6 @@ namespace bravaZo
         /// </summary>
         public void sendApdu(int type, List<byte[]> listbytes, int timeout)
         {
-            byte[] apdudata = null;
             string str = "";
             foreach (byte[] bs in listbytes)
             {
@@ -1213,7 +1206,7 @@ namespace bravaZo
             // The count goes in front of all entries.
             str = Util.toHexString(listbytes.Count) + str;
             logger.debug("str:" + str); 
-            apdudata = Util.HexToBin(str);
+            byte[] apdudata = Util.HexToBin(str);
             sendApdu(type, apdudata, timeout);
         }
 
@@ -1322,9 +1315,6 @@ namespace bravaZo
                             int tlvDataLen = HasBytes(data, pos, 2) ? (0xFF & data[pos]) * 256 + (0xFF & data[pos + 1]) : -1;
                             if (tlvDataLen > 2 && HasBytes(data, pos + 2, tlvDataLen))
                             {
-                                pos = pos + 2;
-                                byte[] tmpData = new byte[tlvDataLen];
-                                Array.Copy(data, pos, tmpData, 0, tlvDataLen);
                                 mTerminalInfoListstener.onError(0x86, Util.BinToHex(data));
                             }
                             else
@@ -1375,8 +1365,6 @@ namespace bravaZo
             sendData[offset] = (byte)type;
             offset = offset + 1;
             SendData(sendData);
-            // isContinue is written but never read.
-            bool isContinue = true;
             Thread th = new Thread(() => {
                 bool isTimeOut = true;
                 int time = (TIME_OUT + timeout * 1000) / TIME_INTERVAT;
@@ -1391,7 +1379,6 @@ namespace bravaZo
                         if (data == null)
                         {
                             mTerminalInfoListstener.onError(ErrorCode.ERROR_CODE_203, "data parse error");
-                            isContinue = false;
                             break;
                         }
                         string dataStr = Util.BinToHex(data);
@@ -1424,18 +1411,12 @@ namespace bravaZo
                         {
                             mTerminalInfoListstener.onError(ErrorCode.ERROR_CODE_203, "data parse error");
                             isTimeOut = false;
-                            isContinue = false;
                             break;
                         }
                         int iccardType = data[pos];
                         logger.error("powerOnAPDU cardType: " + iccardType);
-                        pos = pos + 1;
-                        byte[] tmpData = new byte[tlvDataLen];
-                        Array.Copy(data, pos, tmpData, 0, tlvDataLen);
-                        // The full reply is handed on, not the copied slice.
                         mTerminalInfoListstener.onPowerOnAPDU(iccardType, data);
                         isTimeOut = false;
-                        isContinue = false;
                         break;
                     }
                 }
@@ -2042,7 +2023,6 @@ namespace bravaZo
         /// </summary>
         public void downlaodKEK(byte entype, byte[] keydata, byte[] cmac)
         {
-            byte[] ret = null;
             if (reading)
             {
                 mTerminalInfoListstener.onError(ErrorCode.ERROR_CODE_204, "it is reading now, please try later");
@@ -2113,7 +2093,6 @@ namespace bravaZo
         /// </summary>
         public void downloadMK(byte entype, int index, byte[] key, byte[] cmac)
         {
-            byte[] ret = null;
             if (reading)
             {
                 mTerminalInfoListstener.onError(ErrorCode.ERROR_CODE_204, "it is reading now, please try later");
@@ -2160,7 +2139,6 @@ namespace bravaZo
                             mTerminalInfoListstener.onError(ErrorCode.ERROR_CODE_203, "data parse error");
                             break;
                         }
-                        string dataStr = Util.BinToHex(data);
                         int pos = 5;
                         if (data[pos] == 0x00)
                         {
@@ -2193,7 +2171,6 @@ namespace bravaZo
         /// </summary>
         public void downloadDUKPT(byte entype, int index, string ksn, byte[] key, byte[] cmac)
         {
-            byte[] ret = null;
             if (reading)
             {
                 mTerminalInfoListstener.onError(ErrorCode.ERROR_CODE_204, "it is reading now, please try later");
@@ -2240,7 +2217,6 @@ namespace bravaZo
                             mTerminalInfoListstener.onError(ErrorCode.ERROR_CODE_203, "data parse error");
                             break;
                         }
-                        string dataStr = Util.BinToHex(data);
                         int pos = 5;
                         if (data[pos] == 0x00)
                         {
@@ -2273,7 +2249,6 @@ namespace bravaZo
         /// </summary>
         public void downloadSK(byte entype, int index, byte keytype, byte[] key, byte[] cmac)
         {
-            byte[] ret = null;
             if (reading)
             {
                 mTerminalInfoListstener.onError(ErrorCode.ERROR_CODE_204, "it is reading now, please try later");
@@ -2320,7 +2295,6 @@ namespace bravaZo
                             mTerminalInfoListstener.onError(ErrorCode.ERROR_CODE_203, "data parse error");
                             break;
                         }
-                        string dataStr = Util.BinToHex(data);
                         int pos = 5;
                         if (data[pos] == 0x00)
                         {
