@@ -11,7 +11,7 @@ namespace BravaZoShare
     public class Cloud9BravaZo
     {
 
-        private bravaZo.I9Controller sdkController;
+        private bravaZo.I9Controller i9Controller;
         private bravaZo.M6PlusController m6Controller;
         private static bravaZo.Logger logger = bravaZo.Logger.greateInstance();   
         /// <summary>
@@ -51,7 +51,7 @@ namespace BravaZoShare
             // One listener is handed to both controllers so results from either model arrive
             // through setReadMsg.
             mTerminalInfoListstener = new TerminalInfoListstenerCall();
-            sdkController = bravaZo.I9Controller.GetInstance(mTerminalInfoListstener);
+            i9Controller = bravaZo.I9Controller.GetInstance(mTerminalInfoListstener);
             m6Controller = bravaZo.M6PlusController.GetInstance(mTerminalInfoListstener);
             // Library logging is turned off; this class logs through LocalLogger instead.
             logger.setLog(false);
@@ -70,7 +70,7 @@ namespace BravaZoShare
                 // including an empty string, selects the M6 controller.
                 if (ldeviceType.Contains("I9"))
                 {
-                    ret = sdkController.openPort(portName, baudRate);
+                    ret = i9Controller.openPort(portName, baudRate);
                 }
                 else
                 {
@@ -89,7 +89,7 @@ namespace BravaZoShare
             LocalLogger("close");
             if(ldeviceType.Contains("I9"))
             {
-                sdkController.close();
+                i9Controller.close();
             }
             else
             {
@@ -103,7 +103,7 @@ namespace BravaZoShare
             readStatus = READ_STATUS.Status_Wait;
             if (ldeviceType.Contains("I9"))
             {
-                sdkController.stopTrade();
+                i9Controller.stopTrade();
             }
             else
             {
@@ -119,16 +119,16 @@ namespace BravaZoShare
             if (ldeviceType.Contains("I9"))
             {
                 // A pause after each download lets its reply clear the reading gate before the next one.
-                sdkController.downloadAIDParameters(buildEMVContactAID("A0000000041010"));
+                i9Controller.downloadAIDParameters(buildEMVContactAID("A0000000041010"));
                 apiSleep(100);
-                sdkController.downloadAIDParameters(buildEMVContactAID("A0000000042203"));
+                i9Controller.downloadAIDParameters(buildEMVContactAID("A0000000042203"));
                 apiSleep(100);
-                sdkController.downloadAIDParameters(buildEMVContactAID("A0000000043060"));
+                i9Controller.downloadAIDParameters(buildEMVContactAID("A0000000043060"));
                 apiSleep(100);
                 
-                sdkController.downloadPublicKey(buildCAPublicKey("A000000004", 5));
+                i9Controller.downloadPublicKey(buildCAPublicKey("A000000004", 5));
                 apiSleep(100);
-                sdkController.downloadPublicKey(buildCAPublicKey("A000000004", 6));
+                i9Controller.downloadPublicKey(buildCAPublicKey("A000000004", 6));
                 apiSleep(100);
             }
             else
@@ -205,7 +205,7 @@ namespace BravaZoShare
             readStatus = READ_STATUS.Status_Wait;
             if (ldeviceType.Contains("I9"))
             {
-                sdkController.GetTerminalInfo();
+                i9Controller.GetTerminalInfo();
             }
             else
             {
@@ -236,9 +236,9 @@ namespace BravaZoShare
             m6EmvParam.Append(bravaZo.TradeTag.TAG_1F02).Append("04").Append("10000000");
             // Seven bytes of date and time, so the date part is taken as 8 digits and the time as
             // 6.
-            String dataStr = bravaZo.Util.getCurrentDate() + bravaZo.Util.getCurrentTime();
-            logger.error("date: " + dataStr);
-            m6EmvParam.Append(bravaZo.TradeTag.TAG_1F03).Append("07").Append(dataStr);
+            String dateTime = bravaZo.Util.getCurrentDate() + bravaZo.Util.getCurrentTime();
+            logger.error("date: " + dateTime);
+            m6EmvParam.Append(bravaZo.TradeTag.TAG_1F03).Append("07").Append(dateTime);
             m6EmvParam.Append(bravaZo.TradeTag.TAG_1F04).Append("06").Append("020100000200");
             m6EmvParam.Append(bravaZo.TradeTag.TAG_1F07).Append("03").Append("313233");
             // The amount goes as ASCII, one byte per character, so its length equals the string
@@ -248,8 +248,8 @@ namespace BravaZoShare
             System.Text.StringBuilder emvData = new System.Text.StringBuilder();
             // Skips the two century digits of the date to get YYMMDD, then takes HHMMSS from
             // offset 8.
-            emvData.Append("9A").Append("03").Append(dataStr.Substring(2, 6));
-            emvData.Append("9F21").Append("03").Append(dataStr.Substring(8));
+            emvData.Append("9A").Append("03").Append(dateTime.Substring(2, 6));
+            emvData.Append("9F21").Append("03").Append(dateTime.Substring(8));
             emvData.Append("5F2A").Append("02").Append("0840"); //交易货币代码
 
             if (tranSale == "Refund")
@@ -288,8 +288,8 @@ namespace BravaZoShare
             supported_entry_modes.Append(bravaZo.Util.toHexString(Int32.Parse(merchanInputSwipeCard)));
             emv_param.Append(bravaZo.TradeTag.TAG_1F04).Append("02").Append(supported_entry_modes.ToString());
             emv_param.Append(bravaZo.TradeTag.TAG_1F02).Append("04").Append("9A673630");
-            String temp = bravaZo.Util.getCurrentDate() + bravaZo.Util.getCurrentTime();
-            emv_param.Append(bravaZo.TradeTag.TAG_1F03).Append("07").Append(temp);
+            String dateTime = bravaZo.Util.getCurrentDate() + bravaZo.Util.getCurrentTime();
+            emv_param.Append(bravaZo.TradeTag.TAG_1F03).Append("07").Append(dateTime);
             emv_param.Append(bravaZo.TradeTag.TAG_1F07).Append("03").Append("313233");
 
             String curCode = "0840";
@@ -302,7 +302,7 @@ namespace BravaZoShare
             emv_param.Append(bravaZo.TradeTag.TAG_1F08).Append(hexAmount).Append(bravaZo.Util.strToAcsII(amount));
             emv_param.Append(bravaZo.TradeTag.TAG_1F0A).Append("02").Append("3839");
             LocalLogger(emv_param.ToString());
-            sdkController.startEmvProcess(50, bravaZo.Util.HexToBin(emv_param.ToString()));
+            i9Controller.startEmvProcess(50, bravaZo.Util.HexToBin(emv_param.ToString()));
         }
 
         /// <summary>

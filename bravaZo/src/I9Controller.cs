@@ -1910,11 +1910,11 @@ namespace bravaZo
                                 isTimeOut = false;
                                 break;
                             }
-                            byte[] dateNumToStr = new byte[dateLen];
-                            Array.Copy(data, pos, dateNumToStr, 0, dateLen);
+                            byte[] terminalTime = new byte[dateLen];
+                            Array.Copy(data, pos, terminalTime, 0, dateLen);
                             pos = pos + dateLen;
-                            logger.error("getTerminalDateTime terminalTime: " + Util.BinToHex(dateNumToStr));
-                            mTerminalInfoListstener.onGetTerminalDateTime(Util.BinToHex(dateNumToStr));
+                            logger.error("getTerminalDateTime terminalTime: " + Util.BinToHex(terminalTime));
+                            mTerminalInfoListstener.onGetTerminalDateTime(Util.BinToHex(terminalTime));
                         }
                         else
                         {
